@@ -47,11 +47,11 @@ namespace UtilitiesLibrary.Data
                     else if (value is bool)
                     {
                         bool valueBool = (bool)value;
-                        mathParser.AddVar(key, valueBool ? "1" : "0");
                         // A bool is kept as "TRUE"/"FALSE" text for output, while the parser sees
                         // 1/0. The parser value is set after this recursive set on purpose: the
                         // string branch would otherwise overwrite it with the text.
                         this[key] = valueBool ? "TRUE" : "FALSE";
+                        mathParser.AddVar(key, valueBool ? "1" : "0");
                     }
                     else if (value is DateTime)
                     {
