@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using UtilitiesLibrary.Barcodes;
 using UtilitiesLibrary.Data;
+using UtilitiesLibrary.Database;
 
 namespace Example
 {
@@ -50,6 +53,29 @@ namespace Example
             {
                 Console.WriteLine("Invoice number: " + numbers.GetCode(code => true));
                 numbers.Save();
+            }
+
+            // SQL Server, or the stand-in of stubs/SqlServerStandIn when the setting is not given.
+            string connectionString = Environment.GetEnvironmentVariable("SQLSERVER_CONNECTION_STRING")
+                ?? "Data Source=127.0.0.1,14330;Initial Catalog=master;User ID=sa;Password=standin;";
+
+            using (var db = new SQLServer("Example", connectionString))
+            {
+                db.Execute("DROP TABLE IF EXISTS Books");
+                db.Execute("CREATE TABLE Books (Id INT IDENTITY(1,1) PRIMARY KEY, Title NVARCHAR(100) NOT NULL, Price DECIMAL(10,2) NULL)");
+
+                db.BeginTransaction();
+                foreach (var title in new[] { "Dune", "Emma", "Ulysses", "Walden", "Beloved" })
+                    db.Execute("INSERT INTO Books (Title, Price) VALUES ({0}, {1})", title, 9.5m + title.Length);
+                db.EndTransaction(true);
+                Console.WriteLine("Last book id: " + db.GetIdentity("Books"));
+
+                var page = new SQLServer.RequestPage { Page = 2, ItemsPerPage = 2, CalculateTotalItems = true };
+                var titles = db.Select("SELECT Title FROM Books WHERE Price > {0}", page, 0m).Rows.Cast<DataRow>().Select(r => r["Title"]);
+                Console.WriteLine("Page 2 of " + page.TotalItems + " books: " + string.Join(", ", titles));
+
+                string wanted = db.CreateTempTable(new[] { "Emma", "Walden", "Emma" }, true, "Title");
+                Console.WriteLine("Wanted books in stock: " + db.GetScalar("SELECT COUNT(*) FROM Books INNER JOIN " + wanted + " w ON w.Title = Books.Title"));
             }
         }
     }
