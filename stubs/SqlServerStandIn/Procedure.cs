@@ -35,11 +35,19 @@ sealed class Procedure
         return name.Split('.').Last().Trim('[', ']', '"');
     }
 
-    /// <summary>CREATE PROC[EDURE] name [(] @a TYPE [OUT[PUT]], ... [)] AS [BEGIN] statements [END]</summary>
+    /// <summary>CREATE [OR ALTER] PROC[EDURE]: the rest of the batch is the procedure.</summary>
+    public static bool IsCreate(List<Token> statement)
+    {
+        int i = statement.Count > 3 && statement[1].Upper == "OR" && statement[2].Upper == "ALTER" ? 3 : 1;
+        return statement.Count > i && statement[0].Upper == "CREATE" && statement[i].Upper is "PROC" or "PROCEDURE";
+    }
+
+    /// <summary>CREATE [OR ALTER] PROC[EDURE] name [(] @a TYPE [OUT[PUT]], ... [)] AS [BEGIN] statements [END]</summary>
     public static void Create(SqliteConnection db, List<Token> statement)
     {
         var procedure = new Procedure();
-        int i = 2;
+        bool alter = statement[1].Upper == "OR";
+        int i = alter ? 4 : 2;
         string name = "";
 
         for (; statement[i].Kind != Kind.Variable && statement[i].Text != "(" && statement[i].Upper != "AS"; i++)
@@ -67,12 +75,19 @@ sealed class Procedure
             body = body.GetRange(1, body.Count - 2);
         procedure.body = Split(body);
 
+        using SqliteCommand command = db.CreateCommand();
+        command.Parameters.AddWithValue("@name", name);
+
+        if (alter && All.TryRemove(name, out _))
+        {
+            command.CommandText = "DELETE FROM syscolumns WHERE id IN (SELECT id FROM sysobjects WHERE name = @name); DELETE FROM sysobjects WHERE name = @name";
+            command.ExecuteNonQuery();
+        }
+
         if (!All.TryAdd(name, procedure))
             throw new InvalidOperationException("There is already an object named '" + name + "' in the database.");
 
-        using SqliteCommand command = db.CreateCommand();
         command.CommandText = "INSERT INTO sysobjects (name, xtype) VALUES (@name, 'P'); SELECT last_insert_rowid()";
-        command.Parameters.AddWithValue("@name", name);
         long id = (long)command.ExecuteScalar();
 
         for (int colid = 1; colid <= procedure.parameters.Count; colid++)

@@ -169,7 +169,7 @@ sealed class SqlEngine : IDisposable
             return null;
         }
 
-        if (first == "CREATE" && second is "PROC" or "PROCEDURE")
+        if (Procedure.IsCreate(statement))
         {
             Procedure.Create(db, statement);
             return new Result();
@@ -373,7 +373,7 @@ sealed class SqlEngine : IDisposable
         return tokens;
     }
 
-    private static readonly HashSet<string> StatementStarts = new HashSet<string> { "SELECT", "INSERT", "UPDATE", "DELETE", "SET", "DECLARE", "RETURN", "CREATE", "DROP", "ALTER", "EXEC", "EXECUTE" };
+    private static readonly HashSet<string> StatementStarts = new HashSet<string> { "SELECT", "INSERT", "UPDATE", "DELETE", "SET", "DECLARE", "RETURN", "CREATE", "DROP" };
 
     /// <summary>
     /// Splits a batch at ';' and where a new statement starts without one, as in
@@ -388,7 +388,7 @@ sealed class SqlEngine : IDisposable
         foreach (Token token in tokens)
         {
             string word = token.Upper;
-            bool procedure = current.Count > 1 && current[0].Upper == "CREATE" && current[1].Upper is "PROC" or "PROCEDURE";
+            bool procedure = Procedure.IsCreate(current);
 
             if (token.Text == "(")
                 depth++;
