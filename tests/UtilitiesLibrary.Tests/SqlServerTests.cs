@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using System.IO;
 using System.Linq;
 using UtilitiesLibrary.Database;
 using Xunit;
@@ -223,6 +224,85 @@ namespace UtilitiesLibrary.Tests
                 Assert.Null(db.GetScalar("SELECT OBJECT_ID('tempdb.." + plain + "')"));
             }
             Assert.Equal(new[] { "added while disposing" }, disposed);
+        }
+        [Fact]
+        public void CallPassesParametersAndReadsOutputs()
+        {
+            using (var db = Open())
+            {
+                string t = Table(db);
+                db.Execute("CREATE PROCEDURE Add" + t + " @id INT, @name NVARCHAR(50), @total INT OUTPUT AS\r\n"
+                    + "BEGIN\r\n  INSERT INTO " + t + " (Id, Name) VALUES (@id, @name)\r\n  SET @total = (SELECT COUNT(*) FROM " + t + ")\r\n  RETURN @id * 10\r\nEND");
+                db.Execute("CREATE PROCEDURE List" + t + " @from INT AS SELECT Id, Name FROM " + t + " WHERE Id >= @from ORDER BY Id");
+                db.Execute("CREATE PROCEDURE Count" + t + " AS RETURN (SELECT COUNT(*) FROM " + t + ")");
+
+                Dictionary<string, object> output;
+                db.Call("Add" + t, SqlDbType.Int, out output, 1, "one", null);
+                Assert.Equal(new Dictionary<string, object> { ["total"] = 1, ["return"] = 10 }, output);
+                db.Call("Add" + t, out output, 2, "two", 0);
+                Assert.Equal(new Dictionary<string, object> { ["total"] = 2 }, output);
+
+                DataTable rows = db.Call("List" + t, out output, 2);
+                Assert.Null(output);
+                Assert.Equal(new object[] { 2, "two" }, Assert.Single(rows.Rows.Cast<DataRow>()).ItemArray);
+                Assert.Equal(2, db.Call("Count" + t, SqlDbType.Int));
+
+                Assert.Throws<InvalidOperationException>(() => db.Call("List" + t, 1, 2));
+                Assert.Throws<InvalidOperationException>(() => db.Call("Count" + t, 1));
+            }
+        }
+
+        [Fact]
+        public void InsertRowUpdatesAnExistingKeyOrInserts()
+        {
+            using (var db = Open())
+            {
+                string t = "R" + Table(db);
+                db.Execute("CREATE TABLE " + t + " (Id INT NOT NULL PRIMARY KEY, Name NVARCHAR(50) NOT NULL, Score DECIMAL(10,2) NULL)");
+                db.Execute("INSERT INTO " + t + " (Id, Name) VALUES (1, 'one')");
+
+                DataTable table = db.Select("SELECT * FROM " + t + " WHERE Id = {0}", 1);
+                DataRow row = table.Rows[0];
+                row["Score"] = 2.5m;
+                Assert.Equal(1, db.InsertRow(row, t));
+                Assert.Equal(t, table.TableName);
+                Assert.Equal("Id", Assert.Single(table.PrimaryKey).ColumnName);
+
+                DataRow added = table.NewRow();
+                added["Id"] = 2;
+                added["Name"] = "two";
+                Assert.Equal(1, db.InsertRow(added, t));
+                Assert.Equal(new object[] { 1, "one", 2.5m, 2, "two", DBNull.Value },
+                    db.Select("SELECT * FROM " + t + " ORDER BY Id").Rows.Cast<DataRow>().SelectMany(r => r.ItemArray));
+
+                DataRow invalid = table.NewRow();
+                invalid["Id"] = 3;
+                Assert.Equal(-1, db.InsertRow(invalid, t));
+                Assert.Equal(2, db.GetCount(t, ""));
+            }
+        }
+
+        [Fact]
+        public void UploadStreamAppendsEveryChunk()
+        {
+            using (var db = Open())
+            {
+                string t = "F" + Table(db);
+                db.Execute("CREATE TABLE " + t + " (Id INT NOT NULL PRIMARY KEY, Content VARBINARY(MAX) NULL)");
+                db.Execute("INSERT INTO " + t + " (Id) VALUES (1), (2)");
+
+                var data = new byte[40000];
+                new System.Random(1).NextBytes(data);
+                Assert.True(db.UploadStream(new MemoryStream(data), new DBStream(db, t, "Content", "Id = {0}", 1)));
+                Assert.True(db.UploadStream(new MemoryStream(new byte[] { 7 }), new DBStream(db, t, "Content", "Id = {0}", 1)));
+
+                Assert.Equal(data.Concat(new byte[] { 7 }), (byte[])db.GetScalar("SELECT Content FROM " + t + " WHERE Id = 1"));
+                Assert.Null(db.GetScalar("SELECT Content FROM " + t + " WHERE Id = 2"));
+
+                var closed = new MemoryStream(data);
+                closed.Dispose();
+                Assert.False(db.UploadStream(closed, new DBStream(db, t, "Content", "Id = {0}", 2)));
+            }
         }
     }
 }
