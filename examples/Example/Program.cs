@@ -76,6 +76,12 @@ namespace Example
 
                 string wanted = db.CreateTempTable(new[] { "Emma", "Walden", "Emma" }, true, "Title");
                 Console.WriteLine("Wanted books in stock: " + db.GetScalar("SELECT COUNT(*) FROM Books INNER JOIN " + wanted + " w ON w.Title = Books.Title"));
+
+                db.Execute("CREATE OR ALTER PROCEDURE BooksUnder @price DECIMAL(10,2), @count INT OUTPUT AS\r\n"
+                    + "BEGIN\r\n    SET @count = (SELECT COUNT(*) FROM Books WHERE Price < @price)\r\n    SELECT Title FROM Books WHERE Price < @price ORDER BY Title\r\nEND");
+                Dictionary<string, object> output;
+                var cheap = db.Call("BooksUnder", out output, 14m, 0);
+                Console.WriteLine(output["count"] + " books under 14: " + string.Join(", ", cheap.Rows.Cast<DataRow>().Select(r => r["Title"])));
             }
         }
     }
