@@ -10,7 +10,7 @@ namespace SqlServerStandIn;
 sealed class TdsType
 {
     public const byte IntN = 0x26, BitN = 0x68, FltN = 0x6D, DecimalN = 0x6A, NumericN = 0x6C, MoneyN = 0x6E,
-        DateTimeN = 0x6F, Guid = 0x24, DateN = 0x28, DateTime2N = 0x2A,
+        DateTimeN = 0x6F, Guid = 0x24,
         NVarChar = 0xE7, NChar = 0xEF, VarChar = 0xA7, Char = 0xAF, VarBinary = 0xA5, Binary = 0xAD,
         NText = 0x63, Text = 0x23, Image = 0x22;
 
@@ -95,7 +95,7 @@ sealed class TdsType
             0x30 or 0x34 or 0x38 or 0x7F or 0x1F => new TdsType(IntN, Id == 0x30 ? 1 : Id == 0x34 ? 2 : Id == 0x7F ? 8 : 4),
             0x32 => new TdsType(BitN, 1),
             0x3B or 0x3E => new TdsType(FltN, Id == 0x3B ? 4 : 8),
-            0x3D or 0x3A or DateN or DateTime2N => new TdsType(DateTimeN, 8),
+            0x3D or 0x3A => new TdsType(DateTimeN, 8),
             0x3C or 0x7A or MoneyN => new TdsType(DecimalN, 17, 19, 4),
             NumericN => new TdsType(DecimalN, 17, Precision, Scale),
             NVarChar or NChar => new TdsType(NVarChar, Length),
@@ -120,8 +120,6 @@ sealed class TdsType
                 return new TdsType(id, r.ReadByte());
             case DecimalN: case NumericN:
                 return new TdsType(id, r.ReadByte(), r.ReadByte(), r.ReadByte());
-            case DateN: return new TdsType(id, 3);
-            case DateTime2N: return new TdsType(id, 8, 0, r.ReadByte());
             case NVarChar: case NChar: case VarChar: case Char:
                 {
                     var type = new TdsType(id, r.ReadUInt16());
@@ -174,13 +172,6 @@ sealed class TdsType
                 if (data.Length == 4)
                     return Epoch.AddDays(BitConverter.ToUInt16(data)).AddMinutes(BitConverter.ToUInt16(data, 2));
                 return Epoch.AddDays(BitConverter.ToInt32(data)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(data, 4) / 0.3));
-            case DateN: return DateTime.MinValue.AddDays(data[0] | data[1] << 8 | data[2] << 16);
-            case DateTime2N:
-                long time = 0;
-                for (int i = data.Length - 4; i >= 0; i--)
-                    time = time << 8 | data[i];
-                int days = data[^3] | data[^2] << 8 | data[^1] << 16;
-                return DateTime.MinValue.AddDays(days).AddTicks(time * (long)Math.Pow(10, 7 - Scale));
             case DecimalN: case NumericN:
                 var magnitude = new BigInteger(data.AsSpan(1), isUnsigned: true);
                 decimal value = (decimal)magnitude / (decimal)BigInteger.Pow(10, Scale);

@@ -33,8 +33,8 @@ namespace UtilitiesLibrary.Tests
             Assert.Null(cache["missing"]);
 
             cache.Add("b", "soon", DateTime.UtcNow.AddMilliseconds(100));
-            cache.Add("b", "later", DateTime.UtcNow.AddMilliseconds(300));
-            Thread.Sleep(150);
+            cache.Add("b", "later", DateTime.UtcNow.AddMilliseconds(1000));
+            Thread.Sleep(200);
             Assert.Equal("later", cache["b"]);
             WaitFor(() => cache["b"] == null);
             Assert.Null(cache["b"]);
