@@ -116,7 +116,8 @@ namespace UtilitiesLibrary.Tests
             Assert.Equal("BB3D", Code("<hash type=\"crc16\" mode=\"hex\">" + input + "</hash>"));
             Assert.Equal("CBF43926", Code("<hash mode=\"hex\">" + input + "</hash>"));
             Assert.Equal("188", Code("<hash type=\"crc8\">" + input + "</hash>"));
-            Assert.Equal("00000000000000000027", Code("<hash type=\"crc32\" mod=\"100\" fillLength=\"20\">" + input + "</hash>"));
+            Assert.Equal("00000000000000000062", Code("<hash type=\"crc32\" mod=\"100\" fillLength=\"20\">" + input + "</hash>"));
+            Assert.Equal("47933", Code("<hash type=\"crc16\">" + input + "</hash>"));
             Assert.Equal("y/Q5Jg==", Code("<hash type=\"crc32\" mode=\"base64\">" + input + "</hash>"));
             Assert.Equal("X-zrZv_IbzjZUnhsbWlsecLbwjndTpG0ZynXOif7V-k", Code("<hash type=\"sha256\" mode=\"base64web\"><literal>0</literal></hash>"));
             Assert.Equal("25F9E794323B453885F5181F1B624D0B", Code("<hash type=\"md5\">" + input + "</hash>"));

@@ -733,12 +733,12 @@ namespace UtilitiesLibrary.Data
                                         // widen the hash to 8 bytes to get the proper value on conversion to ulong
                                         byte[] buffer = new byte[sizeof(ulong)];
 
-                                        // The hash bytes go into the low-order end of an 8-byte
-                                        // buffer, so that ToUInt64 reads the same value on either
-                                        // byte order. For example, a 4-byte CRC32 fills
-                                        // buffer[0..3] on a little-endian machine.
+                                        // The hash bytes, most significant first, go into the
+                                        // low-order end of an 8-byte buffer, so that ToUInt64 reads
+                                        // the same value on either byte order. For example, a 4-byte
+                                        // CRC32 fills buffer[0..3] reversed on a little-endian machine.
                                         if (BitConverter.IsLittleEndian)
-                                            Array.Copy(hash, 0, buffer, 0, hash.Length);
+                                            Array.Copy(Enumerable.Reverse(hash).ToArray(), 0, buffer, 0, hash.Length);
                                         else
                                             Array.Copy(hash, 0, buffer, buffer.Length - hash.Length, hash.Length);
 
