@@ -191,6 +191,11 @@ namespace UtilitiesLibrary.Tests
             {
                 Assert.Equal("O'Brien", db.GetScalar("SELECT " + SQLServer.EscapeValue("O'Brien")));
                 Assert.Equal(new byte[] { 0x01, 0xAB }, db.GetScalar("SELECT " + SQLServer.EscapeValue(new byte[] { 0x01, 0xAB })));
+
+                string t = "D" + Guid.NewGuid().ToString("N"), date = SQLServer.EscapeValue(new DateTime(2024, 3, 15, 13, 45, 30, 123));
+                db.Execute("CREATE TABLE " + t + " (D DATE NULL)");
+                db.Execute("INSERT INTO " + t + " (D) VALUES (" + date + ")");
+                Assert.Equal(new DateTime(2024, 3, 15), db.GetScalar("SELECT D FROM " + t + " WHERE D = " + date));
             }
         }
 
