@@ -24,10 +24,16 @@ namespace UtilitiesLibrary.Tests
             return new SQLServer("Test", server.ConnectionString);
         }
 
+        /// <summary>A table name no other test uses.</summary>
+        private static string NewName(string prefix)
+        {
+            return prefix + Guid.NewGuid().ToString("N").Substring(0, 12);
+        }
+
         /// <summary>A new table with rows 1..count named "N1", "N2"...</summary>
         private static string Table(SQLServer db, int count = 0)
         {
-            string name = "T" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            string name = NewName("T");
             db.Execute("CREATE TABLE " + name + " (Id INT NOT NULL PRIMARY KEY, Name NVARCHAR(50) NULL, Born DATETIME NULL, Score DECIMAL(10,2) NULL, Active BIT NULL)");
             for (int i = 1; i <= count; i++)
                 db.Execute("INSERT INTO " + name + " (Id, Name) VALUES ({0}, {1})", i, "N" + i);
@@ -192,7 +198,7 @@ namespace UtilitiesLibrary.Tests
                 Assert.Equal("O'Brien", db.GetScalar("SELECT " + SQLServer.EscapeValue("O'Brien")));
                 Assert.Equal(new byte[] { 0x01, 0xAB }, db.GetScalar("SELECT " + SQLServer.EscapeValue(new byte[] { 0x01, 0xAB })));
 
-                string t = "D" + Guid.NewGuid().ToString("N"), date = SQLServer.EscapeValue(new DateTime(2024, 3, 15, 13, 45, 30, 123));
+                string t = NewName("D"), date = SQLServer.EscapeValue(new DateTime(2024, 3, 15, 13, 45, 30, 123));
                 db.Execute("CREATE TABLE " + t + " (D DATE NULL)");
                 db.Execute("INSERT INTO " + t + " (D) VALUES (" + date + ")");
                 Assert.Equal(new DateTime(2024, 3, 15), db.GetScalar("SELECT D FROM " + t + " WHERE D = " + date));
@@ -262,7 +268,7 @@ namespace UtilitiesLibrary.Tests
         {
             using (var db = Open())
             {
-                string t = "R" + Table(db);
+                string t = NewName("R");
                 db.Execute("CREATE TABLE " + t + " (Id INT NOT NULL PRIMARY KEY, Name NVARCHAR(50) NOT NULL, Score DECIMAL(10,2) NULL)");
                 db.Execute("INSERT INTO " + t + " (Id, Name) VALUES (1, 'one')");
 
@@ -292,7 +298,7 @@ namespace UtilitiesLibrary.Tests
         {
             using (var db = Open())
             {
-                string t = "F" + Table(db);
+                string t = NewName("F");
                 db.Execute("CREATE TABLE " + t + " (Id INT NOT NULL PRIMARY KEY, Content VARBINARY(MAX) NULL)");
                 db.Execute("INSERT INTO " + t + " (Id) VALUES (1), (2)");
 
