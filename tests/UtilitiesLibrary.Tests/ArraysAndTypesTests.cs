@@ -1,3 +1,6 @@
+using System;
+using System.Linq;
+using System.Threading;
 using UtilitiesLibrary.Data;
 using UtilitiesLibrary.Reflection;
 using Xunit;
@@ -22,6 +25,21 @@ namespace UtilitiesLibrary.Tests
             Assert.Same(typeof(Cache), Types.GetTypeByString("UtilitiesLibrary.Data.Cache"));
             Assert.Same(typeof(System.Text.StringBuilder), Types.GetTypeByString("System.Text.StringBuilder"));
             Assert.Null(Types.GetTypeByString("No.Such.Type"));
+
+            // Threads that look up the same new name at once all get their answer.
+            for (int n = 0; n < 20; n++)
+            {
+                var barrier = new Barrier(4);
+                Exception error = null;
+                var threads = Enumerable.Range(0, 4).Select(_ => new Thread(() =>
+                {
+                    barrier.SignalAndWait();
+                    try { Types.GetTypeByString("No.Such.Type" + n); } catch (Exception e) { error = e; }
+                })).ToList();
+                threads.ForEach(t => t.Start());
+                threads.ForEach(t => t.Join());
+                Assert.Null(error);
+            }
         }
     }
 }

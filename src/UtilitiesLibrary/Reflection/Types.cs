@@ -23,29 +23,31 @@ namespace UtilitiesLibrary.Reflection
         {
             // Stays null when no loaded assembly defines the name; that null result is cached too.
             Type type = null;
-            // The dictionary has no lock, so concurrent calls can race on this check and on the
-            // Add below.
-            if (typeDictionary.ContainsKey(typeName))
+            // The lock keeps concurrent calls from racing on this check and on the Add below.
+            lock (typeDictionary)
             {
-                type = typeDictionary[typeName];
-            }
-            else
-            {
-                // Only assemblies already loaded in the current AppDomain are searched, and the
-                // first match in enumeration order wins.
-                foreach (System.Reflection.Assembly a in System.AppDomain.CurrentDomain.GetAssemblies())
+                if (typeDictionary.ContainsKey(typeName))
                 {
-                    // Lookup is case-sensitive and returns null instead of throwing when the type
-                    // is missing.
-                    type = a.GetType(typeName, false, false);
-                    if (type != null)
-                    {
-                        break;
-                    }
+                    type = typeDictionary[typeName];
                 }
-                // Caches misses as well, so a type from an assembly loaded later is not found for
-                // a name that missed earlier.
-                typeDictionary.Add(typeName, type);
+                else
+                {
+                    // Only assemblies already loaded in the current AppDomain are searched, and the
+                    // first match in enumeration order wins.
+                    foreach (System.Reflection.Assembly a in System.AppDomain.CurrentDomain.GetAssemblies())
+                    {
+                        // Lookup is case-sensitive and returns null instead of throwing when the type
+                        // is missing.
+                        type = a.GetType(typeName, false, false);
+                        if (type != null)
+                        {
+                            break;
+                        }
+                    }
+                    // Caches misses as well, so a type from an assembly loaded later is not found for
+                    // a name that missed earlier.
+                    typeDictionary.Add(typeName, type);
+                }
             }
             return type;
         }
