@@ -62,6 +62,10 @@ namespace UtilitiesLibrary.Tests
         public void UnknownCharsBecomeQuestionMarks()
         {
             Assert.Equal(Barcode128.GetCode("?"), Barcode128.GetCode("\u00e9"));
+            // Neither a char above 255 (here 0x142, whose low byte is 'B') nor one whose code
+            // the table keeps for a function symbol (here 211, the stop) is read as another symbol.
+            Assert.Equal(Barcode128.GetCode("?"), Barcode128.GetCode("\u0142"));
+            Assert.Equal(Barcode128.GetCode("?"), Barcode128.GetCode("\u00d3"));
         }
     }
 }

@@ -162,7 +162,7 @@ namespace UtilitiesLibrary.Barcodes
             cs.Add(new Code128Char(92, new int[] { 1, 1, 1, 1, 4, 3 }, 28, 124, "92"));
             cs.Add(new Code128Char(93, new int[] { 1, 1, 1, 3, 4, 1 }, 29, 125, "93"));
             cs.Add(new Code128Char(94, new int[] { 1, 3, 1, 1, 4, 1 }, 30, 126, "94"));
-            cs.Add(new Code128Char(95, new int[] { 1, 1, 4, 1, 1, 3 }, 200, 240, "95"));
+            cs.Add(new Code128Char(95, new int[] { 1, 1, 4, 1, 1, 3 }, 31, 127, "95"));
             cs.Add(new Code128Char(96, new int[] { 1, 1, 4, 3, 1, 1 }, 201, 241, "96"));
             cs.Add(new Code128Char(97, new int[] { 4, 1, 1, 1, 1, 3 }, 202, 242, "97"));
             cs.Add(new Code128Char(98, new int[] { 4, 1, 1, 3, 1, 1 }, 203, 243, "98"));
@@ -213,10 +213,9 @@ namespace UtilitiesLibrary.Barcodes
 
             for (int i = 0; i < text.Length; i++)
             {
-                // Encoding.Unicode is UTF-16 little-endian, so element 0 is the low byte of the
-                // char. For a char above 255, only that low byte is looked up below, while table
-                // detection uses the full char.
-                byte a = System.Text.Encoding.Unicode.GetBytes(text.Substring(i, 1))[0];
+                // The tables hold ASCII only; their keys from 128 up stand for the function
+                // symbols, so any char from 128 up is looked up, and detected, as '?'.
+                byte a = (byte)(text[i] < 128 ? text[i] : '?');
 
                 // Detect Table
                 char table = ' ';
@@ -253,9 +252,9 @@ namespace UtilitiesLibrary.Barcodes
                 // also stays in A while A is current and the char exists there, so symbols don't
                 // flip back and forth. This runs even with forceText, so forced text can still end
                 // up in A.
-                if (currTable == 'A' || listByAsciiB.ContainsKey((int)text[i]) == false)
+                if (currTable == 'A' || listByAsciiB.ContainsKey((int)a) == false)
                 {
-                    if (table == 'B' && listByAsciiA.ContainsKey((int)text[i]) == true)
+                    if (table == 'B' && listByAsciiA.ContainsKey((int)a) == true)
                         table = 'A';
                 }
 
