@@ -17,6 +17,8 @@ namespace UtilitiesLibrary.Tests
             Assert.False(Arrays.Compare(null, new[] { 1 }));
             Assert.False(Arrays.Compare(new[] { 1, 2 }, new[] { 1, 2, 3 }));
             Assert.False(Arrays.Compare(new[] { "a", "b" }, new[] { "a", "c" }));
+            Assert.True(Arrays.Compare(new[] { null, "a" }, new[] { null, "a" }));
+            Assert.False(Arrays.Compare(new[] { null, "a" }, new[] { "b", "a" }));
         }
 
         [Fact]

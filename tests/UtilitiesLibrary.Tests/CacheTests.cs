@@ -40,6 +40,11 @@ namespace UtilitiesLibrary.Tests
             Assert.Null(cache["b"]);
             // The first item keeps its own, much later, expiration.
             Assert.Equal(2, cache["a"]);
+
+            // An expiration further away than the timer can wait in one go.
+            var far = new Cache { DefaultExpiration = TimeSpan.FromDays(30) };
+            far.Add("far", 3);
+            Assert.Equal(3, far["far"]);
         }
 
         [Fact]
@@ -62,6 +67,14 @@ namespace UtilitiesLibrary.Tests
             cache.Clear();
             Assert.Null(cache["cleared"]);
             Assert.Equal("c", expired["cleared"]);
+
+            // Adding a key again with the same handler, as a refresh, runs it once.
+            int calls = 0;
+            Cache.dExpired count = (key, value) => calls++;
+            cache.Add("refreshed", 1, count);
+            cache.Add("refreshed", 2, count);
+            cache.Remove("refreshed");
+            Assert.Equal(1, calls);
         }
 
         [Fact]

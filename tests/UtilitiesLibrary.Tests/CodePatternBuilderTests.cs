@@ -102,6 +102,8 @@ namespace UtilitiesLibrary.Tests
             Assert.Equal("X?", Code(pattern, b => { b["Type"] = "C"; b["Size"] = 11; }));
             Assert.Equal("NOT-B", Code(pattern, b => { b["Type"] = "C"; b["Size"] = 9; }));
             Assert.Equal("B", Code(pattern, b => { b["Type"] = "B"; b["Size"] = 9; }));
+            // negate applies to its own condition only.
+            Assert.Equal("Y", Code("<conditionalPattern><condition param=\"S\" value=\"^x$\" negate=\"true\"/><condition param=\"S\" value=\"^a$\"/><literal>Y</literal></conditionalPattern>", b => b["S"] = "a"));
 
             // Compared as text, "9" is greater than "10".
             Assert.Equal("Y", Code("<conditionalPattern><condition param=\"S\" asValue=\"10\" isGreaterThan=\"true\"/><literal>Y</literal></conditionalPattern>", b => b["S"] = "9"));

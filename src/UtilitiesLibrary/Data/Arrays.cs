@@ -25,9 +25,9 @@ namespace UtilitiesLibrary.Data
             // With equal lower and upper bounds the lengths match, so the indexed loop below
             // cannot go out of range on b.
             if (a.GetUpperBound(0) != b.GetUpperBound(0)) return false;
-            // Compare each element of the two arrays
+            // Compare each element of the two arrays; a null element equals only a null element
             for (int i = a.GetLowerBound(0); i <= a.GetUpperBound(0); i++)
-                if (a[i].CompareTo(b[i]) != 0) return false;
+                if (a[i] == null ? b[i] != null : a[i].CompareTo(b[i]) != 0) return false;
             // Both arrays match
             return true;
         }

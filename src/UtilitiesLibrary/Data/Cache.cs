@@ -245,6 +245,10 @@ namespace UtilitiesLibrary.Data
                     // Must run before Expiration changes, otherwise GetSortedKey no longer matches
                     // the stored key.
                     listSorted.Remove(item.GetSortedKey());
+                    // The links of the dependencies it had are dropped; the new ones are made below.
+                    foreach (string dependency in item.Dependencies ?? new string[0])
+                        if (itemsDependencies.ContainsKey(dependency) && itemsDependencies[dependency].Remove(key) && itemsDependencies[dependency].Count == 0)
+                            itemsDependencies.Remove(dependency);
                 }
                 else
                 {
@@ -254,12 +258,12 @@ namespace UtilitiesLibrary.Data
                     item.Expired += item_Expired;
                     items.Add(key, item);
                 }
-                //
-                if (onExpired != null) item.Expired += onExpired;
+                // AddExpiration hooks the handler only once, so adding the key again with it does
+                // not run it twice.
+                if (onExpired != null) AddExpiration(key, onExpired);
                 item.Expiration = expiration;
                 item.Value = value;
-                // Replaces the stored dependencies, but links made by earlier Adds of this key
-                // stay in itemsDependencies.
+                // Replaces the stored dependencies, whose links were dropped above.
                 item.Dependencies = dependencies != null ? dependencies.Where(x => !string.IsNullOrEmpty(x)).ToArray() : null;
                 // Dependencies processing
                 if (dependencies != null && dependencies.Length > 0)
@@ -317,8 +321,9 @@ namespace UtilitiesLibrary.Data
                     // Timer_OnTick tests with a strict greater-than.
                     timeNext += TimerExpirationOffset;
                 }
-                // A delay above int.MaxValue milliseconds (about 24.8 days) overflows this cast.
-                timer.Change((int)(timeNext.TotalMilliseconds), Timeout.Infinite);
+                // The timer waits at most int.MaxValue milliseconds (about 24.8 days); a later
+                // expiration is reached by the ticks that re-arm it.
+                timer.Change((int)Math.Min(timeNext.TotalMilliseconds, int.MaxValue), Timeout.Infinite);
             }
         }
 

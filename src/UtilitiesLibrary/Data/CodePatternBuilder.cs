@@ -148,7 +148,8 @@ namespace UtilitiesLibrary.Data
                 ApplyParameters();
 
                 bool isOk;
-                code = GetCode(Pattern.DocumentElement.ChildNodes.Cast<XmlNode>().Select(x => x), out isOk);
+                // Conditions of the whole pattern that fail give an empty code.
+                code = GetCode(Pattern.DocumentElement.ChildNodes.Cast<XmlNode>().Select(x => x), out isOk) ?? string.Empty;
 
                 // If a pattern gives a code already seen during this call, further tries cannot
                 // give anything new. This stop prevents an endless loop when checkCode keeps
@@ -219,12 +220,12 @@ namespace UtilitiesLibrary.Data
                 // zero. With no conditions, isOk stays true.
                 if (conditions.Any())
                 {
-                    bool negate = false;
                     StringBuilder builder = new StringBuilder();
                     bool isFirst = true;
 
                     foreach (XmlNode condition in conditions)
                     {
+                        bool negate = false;
                         bool ok = false;
                         string mode = "and";
                         string param = string.Empty;
@@ -429,7 +430,7 @@ namespace UtilitiesLibrary.Data
 
                                 char fillChar = '0';
                                 if (node.Attributes["fillChar"] != null)
-                                    fillChar = node.Attributes["fillChar"].Value.Trim(trimChars)[0];
+                                    fillChar = node.Attributes["fillChar"].Value.Trim(trimChars).DefaultIfEmpty(' ').First();
 
                                 string missingChar = "?";
                                 if (node.Attributes["missingChar"] != null)
@@ -594,7 +595,7 @@ namespace UtilitiesLibrary.Data
                             
                             char paddingChar = '0';
                             if (node.Attributes["fillChar"] != null)
-                                paddingChar = node.Attributes["fillChar"].Value.Trim(trimChars)[0];
+                                paddingChar = node.Attributes["fillChar"].Value.Trim(trimChars).DefaultIfEmpty(' ').First();
 
 
                             finalValue = currentValue.Value.ToString();
@@ -715,7 +716,7 @@ namespace UtilitiesLibrary.Data
 
                                     char fillChar = '0';
                                     if (node.Attributes["fillChar"] != null)
-                                        fillChar = node.Attributes["fillChar"].Value.Trim(trimChars)[0];
+                                        fillChar = node.Attributes["fillChar"].Value.Trim(trimChars).DefaultIfEmpty(' ').First();
 
 
                                     ulong? mod = null;
