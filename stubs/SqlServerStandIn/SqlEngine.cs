@@ -438,8 +438,8 @@ sealed class SqlEngine : IDisposable
         // PRIMARY KEY CLUSTERED (c) WITH (IGNORE_DUP_KEY = ON, ...): duplicates are skipped
         (new Regex(@"\bPRIMARY\s+KEY\s+(?:NON)?CLUSTERED\s*(\([^)]*\))(?:\s*WITH\s*\(([^)]*)\))?", RegexOptions.IgnoreCase),
             m => "PRIMARY KEY " + m.Groups[1].Value + (Regex.IsMatch(m.Groups[2].Value, @"IGNORE_DUP_KEY\s*=\s*ON", RegexOptions.IgnoreCase) ? " ON CONFLICT IGNORE" : "")),
-        // CONVERT(DATE, x, 120), as SQLServer.EscapeValue writes a DateTime: the date part of x
-        (new Regex(@"\bCONVERT\s*\(\s*DATE\s*,\s*(.+?)\s*,\s*120\s*\)", RegexOptions.IgnoreCase), m => "date(" + m.Groups[1].Value + ")"),
+        // CONVERT(DATETIME, x, 120), as SQLServer.EscapeValue writes a DateTime, in the form datetimes are stored in
+        (new Regex(@"\bCONVERT\s*\(\s*DATETIME\s*,\s*(.+?)\s*,\s*120\s*\)", RegexOptions.IgnoreCase), m => "strftime('%Y-%m-%d %H:%M:%f', " + m.Groups[1].Value + ")"),
         (new Regex(@"\bCOLLATE\s+\w+", RegexOptions.IgnoreCase), m => ""),
         (new Regex(@"\(\s*MAX\s*\)", RegexOptions.IgnoreCase), m => "(-1)"),
         // ISNULL(c, 0x) + @p appends to a varbinary value

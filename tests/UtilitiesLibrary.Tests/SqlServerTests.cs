@@ -179,6 +179,16 @@ namespace UtilitiesLibrary.Tests
                 db.EndTransaction(true);
                 db.EndTransaction(false);
                 Assert.Equal(new[] { 1, 3 }, Ids(db.Select("SELECT Id FROM " + t).Rows.Cast<DataRow>()));
+
+                // A transaction that ended under it, here with its connection, is let go level by level.
+                db.BeginTransaction();
+                db.BeginTransaction();
+                db.Connection.Close();
+                db.EndTransaction(false);
+                db.EndTransaction(false);
+                Assert.Null(db.Transaction);
+                db.Execute("INSERT INTO " + t + " (Id) VALUES (5)");
+                Assert.Equal(new[] { 1, 3, 5 }, Ids(db.Select("SELECT Id FROM " + t).Rows.Cast<DataRow>()));
             }
         }
 
@@ -188,7 +198,7 @@ namespace UtilitiesLibrary.Tests
             var guid = Guid.NewGuid();
             Assert.Equal("NULL", SQLServer.EscapeValue(DBNull.Value));
             Assert.Equal("'" + guid.ToString().ToUpper() + "'", SQLServer.EscapeValue(guid));
-            Assert.Equal("CONVERT(DATE, '2024-01-02 03:04:05.006', 120)", SQLServer.EscapeValue(new DateTime(2024, 1, 2, 3, 4, 5, 6)));
+            Assert.Equal("CONVERT(DATETIME, '2024-01-02 03:04:05.006', 120)", SQLServer.EscapeValue(new DateTime(2024, 1, 2, 3, 4, 5, 6)));
             Assert.Equal("'01:02:03'", SQLServer.EscapeValue(new TimeSpan(1, 2, 3)));
             Assert.Equal("-5|7|1.5|0.25|1|0", string.Join("|", new object[] { -5L, (ushort)7, 1.5, 0.25f, true, false }.Select(SQLServer.EscapeValue)));
             Assert.Throws<NotImplementedException>(() => SQLServer.EscapeValue(new object()));
@@ -198,10 +208,11 @@ namespace UtilitiesLibrary.Tests
                 Assert.Equal("O'Brien", db.GetScalar("SELECT " + SQLServer.EscapeValue("O'Brien")));
                 Assert.Equal(new byte[] { 0x01, 0xAB }, db.GetScalar("SELECT " + SQLServer.EscapeValue(new byte[] { 0x01, 0xAB })));
 
-                string t = NewName("D"), date = SQLServer.EscapeValue(new DateTime(2024, 3, 15, 13, 45, 30, 123));
-                db.Execute("CREATE TABLE " + t + " (D DATE NULL)");
+                var when = new DateTime(2024, 3, 15, 13, 45, 30, 123);
+                string t = NewName("D"), date = SQLServer.EscapeValue(when);
+                db.Execute("CREATE TABLE " + t + " (D DATETIME NULL)");
                 db.Execute("INSERT INTO " + t + " (D) VALUES (" + date + ")");
-                Assert.Equal(new DateTime(2024, 3, 15), db.GetScalar("SELECT D FROM " + t + " WHERE D = " + date));
+                Assert.Equal(when, db.GetScalar("SELECT D FROM " + t + " WHERE D = " + date));
             }
         }
 
@@ -290,6 +301,14 @@ namespace UtilitiesLibrary.Tests
                 invalid["Id"] = 3;
                 Assert.Equal(-1, db.InsertRow(invalid, t));
                 Assert.Equal(2, db.GetCount(t, ""));
+
+                // The SQL names the table as the call does.
+                string spaced = "[" + NewName("R ") + "]";
+                db.Execute("CREATE TABLE " + spaced + " (Id INT NOT NULL PRIMARY KEY)");
+                DataRow first = db.Select("SELECT * FROM " + spaced).NewRow();
+                first["Id"] = 1;
+                Assert.Equal(1, db.InsertRow(first, spaced));
+                Assert.Equal(1, db.GetCount(spaced, ""));
             }
         }
 

@@ -259,6 +259,12 @@ namespace UtilitiesLibrary.Database
                 }
                 catch (InvalidOperationException)
                 {
+                    // The transaction has already ended, for example with its connection: this
+                    // level is let go all the same, and the outermost one forgets the transaction.
+                    if (this.transaction.ListSave.Count == 0)
+                        this.transaction = null;
+                    else
+                        this.transaction.ListSave.RemoveAt(this.transaction.ListSave.Count - 1);
                 }
             }
         }
@@ -508,19 +514,24 @@ namespace UtilitiesLibrary.Database
             if (System.Web.HttpContext.Current != null)
                 adapter = System.Web.HttpContext.Current.Cache[key] as SqlDataAdapter;
 
-            // Inside a transaction a fresh adapter is always built, because a cached adapter may
-            // be tied to another transaction or connection; the new one then replaces the cached
-            // entry for 30 minutes.
+            // Inside a transaction a fresh adapter is always built; the new one then replaces the
+            // cached entry for 30 minutes.
             if (adapter == null || Transaction != null)
             {
                 adapter = new SqlDataAdapter("SELECT TOP 1 * FROM " + table, Connection);
-                adapter.SelectCommand.Transaction = Transaction;
 
                 if (System.Web.HttpContext.Current != null)
                     System.Web.HttpContext.Current.Cache.Insert(key, adapter, null, DateTime.UtcNow.AddMinutes(30), System.Web.Caching.Cache.NoSlidingExpiration);
             }
 
-            adapter.FillSchema(output, SchemaType.Mapped);
+            // A cached adapter may come from another instance or request, so it runs locked, on
+            // this instance's connection and transaction.
+            lock (adapter)
+            {
+                adapter.SelectCommand.Connection = Connection;
+                adapter.SelectCommand.Transaction = Transaction;
+                adapter.FillSchema(output, SchemaType.Mapped);
+            }
         }
 
         public object GetScalar(string SQL)
@@ -954,6 +965,8 @@ namespace UtilitiesLibrary.Database
 
             if (String.IsNullOrEmpty(fila.Table.TableName))
                 FillSchema(tabla, fila.Table);
+            // The SQL names the table as the caller does; the row's table name stands in for none.
+            string tableName = String.IsNullOrEmpty(tabla) ? fila.Table.TableName : tabla;
 
             command.Connection = this.Connection;
             if (Transaction != null)
@@ -961,7 +974,7 @@ namespace UtilitiesLibrary.Database
 
             primero = false;
             sb.Append("SELECT COUNT(*) FROM ");
-            sb.Append(fila.Table.TableName);
+            sb.Append(tableName);
             sb.Append(" WHERE ");
             foreach (DataColumn col in fila.Table.PrimaryKey)
             {
@@ -992,7 +1005,7 @@ namespace UtilitiesLibrary.Database
 
                 sb = new StringBuilder();
                 sb.Append("UPDATE ");
-                sb.Append(fila.Table.TableName);
+                sb.Append(tableName);
                 sb.Append(" SET ");
 
                 primero = false;
@@ -1045,7 +1058,7 @@ namespace UtilitiesLibrary.Database
 
                 sb = new StringBuilder();
                 sb.Append("INSERT INTO ");
-                sb.Append(fila.Table.TableName);
+                sb.Append(tableName);
                 sb.Append('(');
                 primero = false;
                 foreach (DataColumn col in fila.Table.Columns)
@@ -1130,7 +1143,7 @@ namespace UtilitiesLibrary.Database
             else if (value is Guid)
                 return EscapeValue(((Guid)value).ToString().ToUpper());
             else if (value is DateTime)
-                return String.Format("CONVERT(DATE, {0}, 120)", EscapeValue(((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss.fff")));
+                return String.Format("CONVERT(DATETIME, {0}, 120)", EscapeValue(((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss.fff")));
             else if (value is TimeSpan)
                 return EscapeValue(((TimeSpan)value).ToString());
             else if (value is long)
