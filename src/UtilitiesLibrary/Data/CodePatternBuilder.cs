@@ -14,7 +14,7 @@ namespace UtilitiesLibrary.Data
         private long codeTries = 0;
         private MathParser mathParser;
         private Dictionary<string, object> parameters;
-        private Random Random = Data.Random.RNG;
+        private Random random = Random.RNG;
         private Dictionary<string, long> tokens = new Dictionary<string, long>();
         private static readonly char[] trimChars = new char[] { ' ', '\t', '\r', '\n' };
 
@@ -149,7 +149,7 @@ namespace UtilitiesLibrary.Data
 
                 bool isOk;
                 // Conditions of the whole pattern that fail give an empty code.
-                code = GetCode(Pattern.DocumentElement.ChildNodes.Cast<XmlNode>().Select(x => x), out isOk) ?? string.Empty;
+                code = GetCode(Pattern.DocumentElement.ChildNodes.Cast<XmlNode>(), out isOk) ?? string.Empty;
 
                 // If a pattern gives a code already seen during this call, further tries cannot
                 // give anything new. This stop prevents an endless loop when checkCode keeps
@@ -183,11 +183,9 @@ namespace UtilitiesLibrary.Data
 
                     foreach (var val in (param as IEnumerable<string>))
                     {
-                        param = val;
-
                         int value;
                         
-                        if (int.TryParse(param.ToString(), out value))
+                        if (int.TryParse(val.ToString(), out value))
                             mathParser.AddVar(string.Format("{0}[{1}]", key, pos.ToString()), value.ToString(CultureInfo.InvariantCulture));
 
                         pos++;
@@ -244,7 +242,7 @@ namespace UtilitiesLibrary.Data
                             if (conditionValue != null)
                             {
                                 bool isOkCV;
-                                string regEx = GetCode(conditionValue.ChildNodes.Cast<XmlNode>().Select(x => x), out isOkCV);
+                                string regEx = GetCode(conditionValue.ChildNodes.Cast<XmlNode>(), out isOkCV);
 
                                 if (isOkCV)
                                     matcher = new Regex(regEx, RegexOptions.IgnoreCase);
@@ -260,7 +258,7 @@ namespace UtilitiesLibrary.Data
                             if (conditionAsValue != null)
                             {
                                 bool isOkCAV;
-                                asValue = GetCode(conditionAsValue.ChildNodes.Cast<XmlNode>().Select(x => x), out isOkCAV);
+                                asValue = GetCode(conditionAsValue.ChildNodes.Cast<XmlNode>(), out isOkCAV);
                             }
                         }
 
@@ -394,11 +392,11 @@ namespace UtilitiesLibrary.Data
                     if (builder.Length == 0)
                         builder.Append("1");
 
-                    string stringExpresion2 = builder.ToString();
+                    string expression = builder.ToString();
                     isOk = false;
 
                     double result;
-                    if (mathParser.Evaluate(stringExpresion2.ToString(), out result))
+                    if (mathParser.Evaluate(expression, out result))
                         isOk = result > 0;
                 }
 
@@ -500,14 +498,14 @@ namespace UtilitiesLibrary.Data
                             if (RegularExpression == null && allowCode)
                             {
                                 bool isOkRegex;
-                                RegularExpression = GetCode(node.ChildNodes.Cast<XmlNode>().Select(x => x), out isOkRegex, null, false);
+                                RegularExpression = GetCode(node.ChildNodes.Cast<XmlNode>(), out isOkRegex, null, false);
                             }
                             break;
                         case "conditionalpattern":
                             RegularExpression = null;
 
                             bool isOkPattern;
-                            string patternCode = GetCode(node.ChildNodes.Cast<XmlNode>().Select(x => x), out isOkPattern);
+                            string patternCode = GetCode(node.ChildNodes.Cast<XmlNode>(), out isOkPattern);
 
                             // The first conditional pattern whose conditions pass returns its code
                             // in place of the whole current level. Output already built at this
@@ -522,9 +520,9 @@ namespace UtilitiesLibrary.Data
                             bool isOkCode;
                             // The child nodes form the counter key, joined with TokenSpacer. Code
                             // nodes may not nest inside this key.
-                            string codeIndex = GetCode(node.ChildNodes.Cast<XmlNode>().Select(x => x), out isOkCode, TokenSpacer, allowCode: false);
+                            string counterKey = GetCode(node.ChildNodes.Cast<XmlNode>(), out isOkCode, TokenSpacer, allowCode: false);
 
-                            long? currentValue = GetCurrentCounter(codeIndex);
+                            long? currentValue = GetCurrentCounter(counterKey);
 
                             if (currentValue == null)
                             {
@@ -546,7 +544,7 @@ namespace UtilitiesLibrary.Data
                                             if (mathParser.Evaluate(node.Attributes["to"].Value, out toCalc))
                                                 to = (int)Math.Max(from, toCalc);
 
-                                            currentValue = Random.GetLong(from, to);
+                                            currentValue = random.GetLong(from, to);
                                         }
                                         break;
 
@@ -584,7 +582,7 @@ namespace UtilitiesLibrary.Data
 
                             // Add throws if the same counter key occurs twice in one pass. Tokens
                             // are cleared at the start of each try.
-                            tokens.Add(codeIndex, currentValue.Value);
+                            tokens.Add(counterKey, currentValue.Value);
 
                             int length = 1;
 
@@ -635,18 +633,18 @@ namespace UtilitiesLibrary.Data
                                 {
                                     finalValue = string.Empty;
 
-                                    if (tokens.ContainsKey(codeIndex))
-                                        tokens.Remove(codeIndex);
+                                    if (tokens.ContainsKey(counterKey))
+                                        tokens.Remove(counterKey);
                                 }
                             }
                             break;
                         case "hash":
                             bool isOkHash;
-                            string hashInput = GetCode(node.ChildNodes.Cast<XmlNode>().Select(x => x), out isOkHash, null, false);
-                            string type2 = node.Attributes["type"]?.Value.ToLower();
+                            string hashInput = GetCode(node.ChildNodes.Cast<XmlNode>(), out isOkHash, null, false);
+                            string hashType = node.Attributes["type"]?.Value.ToLower();
 
-                            if (string.IsNullOrEmpty(type2))
-                                type2 = "crc32";
+                            if (string.IsNullOrEmpty(hashType))
+                                hashType = "crc32";
 
                             string mode = node.Attributes["mode"]?.Value.ToLower();
 
@@ -656,7 +654,7 @@ namespace UtilitiesLibrary.Data
                             int decimalDigits = 1;
                             byte[] hash = null;
 
-                            switch (type2.ToLower())
+                            switch (hashType)
                             {
                                 case "sha1":
                                     hash = Cryptography.ToSHA1(hashInput);
@@ -800,7 +798,7 @@ namespace UtilitiesLibrary.Data
                                     AddMatchParams(matcher, m);
                                     if (m.Success)
                                     {
-                                        IEnumerable<XmlNode> childNodes = node.ChildNodes.Cast<XmlNode>().Select(x => x);
+                                        IEnumerable<XmlNode> childNodes = node.ChildNodes.Cast<XmlNode>();
 
                                         if (childNodes.Any())
                                         {
@@ -812,22 +810,22 @@ namespace UtilitiesLibrary.Data
                                 }
                                 else
                                 {
-                                    string @newValue = null;
+                                    string newValue = null;
                                     string formula = node.Attributes["formula"]?.Value;
                                     if (!String.IsNullOrEmpty(formula))
                                     {
                                         double result;
                                         if (mathParser.Evaluate(formula, out result))
-                                                @newValue = ((long)result).ToString(CultureInfo.InvariantCulture);
+                                                newValue = ((long)result).ToString(CultureInfo.InvariantCulture);
                                     }
                                     else if (node.Attributes["value"] != null)
-                                        @newValue = node.Attributes["value"]?.Value;
+                                        newValue = node.Attributes["value"]?.Value;
                                     else
                                     {
-                                        @newValue = GetCode(node.ChildNodes.Cast<XmlNode>(), out bool unused);
+                                        newValue = GetCode(node.ChildNodes.Cast<XmlNode>(), out bool unused);
                                     }
                                     
-                                    this[paramName] = @newValue;
+                                    this[paramName] = newValue;
                                 }
                             }
                             break;
@@ -862,7 +860,7 @@ namespace UtilitiesLibrary.Data
 
         string ReverseString(string text)
         {
-            var sb = new System.Text.StringBuilder(text.Length);
+            var sb = new StringBuilder(text.Length);
 
             for (int ii = text.Length - 1; ii >= 0; ii--)
             {
