@@ -106,7 +106,7 @@ namespace UtilitiesLibrary.Database
         private char[] trimChars = new char[] { ' ', '\r', '\n', '\t' };
 
         private SqlConnection connection;
-        private SQLServer.InternalTransaction transaction;
+        private InternalTransaction transaction;
 
         private readonly string connectionString;
 
@@ -289,16 +289,16 @@ namespace UtilitiesLibrary.Database
 
         private SqlCommand getCommand(string SQL, object[] pars)
         {
-            string[] pars2 = null;
+            string[] parNames = null;
 
             if (pars != null && pars.Length > 0)
             {
-                pars2 = new string[pars.Length];
+                parNames = new string[pars.Length];
 
-                for (int i = 0; i < pars2.Length; i++)
-                    pars2[i] = "@p" + i;
+                for (int i = 0; i < parNames.Length; i++)
+                    parNames[i] = "@p" + i;
 
-                SQL = string.Format(SQL, pars2);
+                SQL = string.Format(SQL, parNames);
             }
 
             if (Connection.State == ConnectionState.Closed)
@@ -309,14 +309,14 @@ namespace UtilitiesLibrary.Database
 
             if (pars != null && pars.Length > 0)
             {
-                for (int i = 0; i < pars2.Length; i++)
+                for (int i = 0; i < parNames.Length; i++)
                 {
                     // A null argument is sent as DBNull so the parameter still exists with an SQL
                     // NULL value.
                     if (pars[i] == null)
-                        command.Parameters.AddWithValue(pars2[i], DBNull.Value).IsNullable = true;
+                        command.Parameters.AddWithValue(parNames[i], DBNull.Value).IsNullable = true;
                     else
-                        command.Parameters.AddWithValue(pars2[i], pars[i]);
+                        command.Parameters.AddWithValue(parNames[i], pars[i]);
                 }
             }
 
@@ -546,36 +546,16 @@ namespace UtilitiesLibrary.Database
 
         public object GetScalar(string SQL, params object[] Par)
         {
-            SqlCommand command = null;
-
-            try
-            {
-                object o = GetScalar(GetCommand(SQL, Par));
-                if (o == DBNull.Value)
-                    return null;
-                else
-                    return o;
-            }
-            finally
-            {
-                if (command != null)
-                    command.Dispose();
-            }
+            object o = GetScalar(GetCommand(SQL, Par));
+            if (o == DBNull.Value)
+                return null;
+            else
+                return o;
         }
 
         public T GetScalar<T>(string SQL, params object[] Par)
         {
-            SqlCommand command = null;
-
-            try
-            {
-                return GetScalar<T>(GetCommand(SQL, Par));
-            }
-            finally
-            {
-                if (command != null)
-                    command.Dispose();
-            }
+            return GetScalar<T>(GetCommand(SQL, Par));
         }
 
         /// <summary>
@@ -612,10 +592,10 @@ namespace UtilitiesLibrary.Database
 
             if (value != null)
             {
-                Type t1 = value.GetType();
-                Type t2 = typeof(T);
+                Type valueType = value.GetType();
+                Type targetType = typeof(T);
 
-                if (t1 == t2 || t2.IsAssignableFrom(t1))
+                if (valueType == targetType || targetType.IsAssignableFrom(valueType))
                     return (T)value;
                 else if (value is IConvertible)
                     return (T)Convert.ChangeType(value, typeof(T));
@@ -729,11 +709,11 @@ namespace UtilitiesLibrary.Database
                     else if (param.Value is long)
                         param.Value = new System.Data.SqlTypes.SqlInt64((param.Value as long?) ?? 0);
                     else if (param.Value is decimal)
-                        param.Value = new System.Data.SqlTypes.SqlDecimal((param.Value as decimal?) ?? (decimal)0);
+                        param.Value = new System.Data.SqlTypes.SqlDecimal((param.Value as decimal?) ?? 0);
                     else if (param.Value is double)
-                        param.Value = new System.Data.SqlTypes.SqlDouble((param.Value as double?) ?? (double)0);
+                        param.Value = new System.Data.SqlTypes.SqlDouble((param.Value as double?) ?? 0);
                     else if (param.Value is float)
-                        param.Value = new System.Data.SqlTypes.SqlSingle((param.Value as float?) ?? (float)0);
+                        param.Value = new System.Data.SqlTypes.SqlSingle((param.Value as float?) ?? 0);
                     else if (param.Value is Guid)
                         param.Value = new System.Data.SqlTypes.SqlGuid(((param.Value as Guid?) ?? Guid.Empty));
                     else if (param.Value is DateTime)
@@ -801,8 +781,8 @@ namespace UtilitiesLibrary.Database
 
         public DataTable Call(string storedProcedure, SqlDbType? typeReturn, out Dictionary<string, object> output, params object[] pars)
         {
-            bool i = false;
-            var output_d = default(Dictionary<string, object>);
+            bool hasOutput = false;
+            output = null;
 
             SqlCommand command = new SqlCommand(storedProcedure, Connection, Transaction);
             command.CommandType = CommandType.StoredProcedure;
@@ -832,16 +812,16 @@ namespace UtilitiesLibrary.Database
 
                     // The syscolumns xtype code is mapped to an SqlDbType; codes missing from the
                     // table fall back to Variant.
-                    int typeB = (row["Type"] as byte?) ?? 0;
+                    int xtype = (row["Type"] as byte?) ?? 0;
                     SqlDbType type;
 
-                    if (xTypeDictionary.ContainsKey(typeB))
-                        type = xTypeDictionary[typeB];
+                    if (xTypeDictionary.ContainsKey(xtype))
+                        type = xTypeDictionary[xtype];
                     else
-                        type = System.Data.SqlDbType.Variant;
+                        type = SqlDbType.Variant;
 
                     // The parameter size is taken from the prec column of syscolumns.
-                    param = new SqlParameter(row["ParamName"] as string, type, (int)((row["NivelPrec"] as short?) ?? 0));
+                    param = new SqlParameter(row["ParamName"] as string, type, (row["NivelPrec"] as short?) ?? 0);
                     command.Parameters.Add(param);
 
                     // Output parameters are created as InputOutput, so the value passed in pars is
@@ -849,7 +829,7 @@ namespace UtilitiesLibrary.Database
                     if (((row["IsOutParam"] as int?) ?? 0) != 0)
                     {
                         param.Direction = ParameterDirection.InputOutput;
-                        i = true;
+                        hasOutput = true;
                     }
                     else
                     {
@@ -867,7 +847,7 @@ namespace UtilitiesLibrary.Database
                 param = new SqlParameter("@return", typeReturn.Value, 4000);
                 command.Parameters.Add(param);
                 param.Direction = ParameterDirection.ReturnValue;
-                i = true;
+                hasOutput = true;
             }
 
             DataTable table = new DataTable();
@@ -878,20 +858,18 @@ namespace UtilitiesLibrary.Database
             // The output dictionary is null unless the procedure has output parameters or a return
             // type was requested. Output values are read after Fill, once the results have been
             // consumed.
-            if (i)
+            if (hasOutput)
             {
-                output_d = new Dictionary<string, object>();
+                output = new Dictionary<string, object>();
 
                 foreach (SqlParameter p in command.Parameters)
                 {
                     if (p.Direction == ParameterDirection.Output ||
                         p.Direction == ParameterDirection.InputOutput ||
                         p.Direction == ParameterDirection.ReturnValue)
-                        output_d.Add(p.ParameterName.Substring(1), p.Value);
+                        output.Add(p.ParameterName.Substring(1), p.Value);
                 }
             }
-
-            output = output_d;
 
             return table;
         }
@@ -1181,16 +1159,14 @@ namespace UtilitiesLibrary.Database
             // visible to every connection on the server.
             string tableNameRand = "T" + list.GetHashCode().ToString("X8") + Thread.CurrentThread.GetHashCode().ToString("X8");
             string tableName = "##" + tableNameRand;
-            // Despite its name, "exists" is true when OBJECT_ID returns NULL, that is when the
-            // table does not exist yet; only then is it created, filled and scheduled for
-            // dropping.
-            bool exists = GetScalar("SELECT OBJECT_ID('tempdb.." + tableName + "')") == null;
+            // "missing" is true when OBJECT_ID returns NULL, that is when the table does not exist
+            // yet; only then is it created, filled and scheduled for dropping.
+            bool missing = GetScalar("SELECT OBJECT_ID('tempdb.." + tableName + "')") == null;
 
-            if (exists)
+            if (missing)
             {
                 // create temp table
                 string columnType = "";
-                IEnumerable<T> valuesAlreadyInserted = list;
 
                 if (typeof(T) == typeof(string))
                 {
@@ -1226,7 +1202,7 @@ namespace UtilitiesLibrary.Database
                     }
                 });
 
-                AppendTempTable<T>(tableName, columnName, valuesAlreadyInserted);
+                AppendTempTable<T>(tableName, columnName, list);
             }
 
             return tableName;
@@ -1237,7 +1213,7 @@ namespace UtilitiesLibrary.Database
             StringBuilder sb = new StringBuilder(250);
 
             SqlCommand command = null;
-            int value = 0;
+            int rowCount = 0;
 
             bool first = false;
             foreach (var item in dataToInsert)
@@ -1263,30 +1239,30 @@ namespace UtilitiesLibrary.Database
                     else
                         first = true;
 
-                    string pn = "@p" + value.ToString();
-                    this.SetValue(command, pn, item);
+                    string parName = "@p" + rowCount.ToString();
+                    this.SetValue(command, parName, item);
                     sb.Append("(");
-                    sb.Append(pn);
+                    sb.Append(parName);
                     sb.Append(")");
 
-                    value++;
+                    rowCount++;
 
                     // Each batch holds at most 1000 rows in one VALUES list, then runs and a new
                     // command is started for the rest. For example 2500 items give batches of
                     // 1000, 1000 and 500.
-                    if (value >= 1000)
+                    if (rowCount >= 1000)
                     {
                         command.CommandText = sb.ToString();
                         this.Execute(command);
                         command = null;
-                        value = 0;
+                        rowCount = 0;
                     }
                 }
             }
 
             // Sends the last partial batch; when the count is an exact multiple of 1000 the loop
-            // has already sent everything and value is 0 here.
-            if (value > 0)
+            // has already sent everything and rowCount is 0 here.
+            if (rowCount > 0)
             {
                 command.CommandText = sb.ToString();
                 this.Execute(command);
@@ -1387,13 +1363,13 @@ namespace UtilitiesLibrary.Database
                 {
                     StringBuilder sb = new StringBuilder(sql.Length + 250);
 
-                    var sqlX = SelectReplace.Replace(sql, "$1$2TOP 9223372036854775807 ");
-                    sqlX = DoubleTopReplace.Replace(sqlX, "$2");
-                    sqlX = sqlX.Replace('\t', ' ');
+                    var sqlWithTop = SelectReplace.Replace(sql, "$1$2TOP 9223372036854775807 ");
+                    sqlWithTop = DoubleTopReplace.Replace(sqlWithTop, "$2");
+                    sqlWithTop = sqlWithTop.Replace('\t', ' ');
 
                     sb.AppendLine("WITH queryPaginated AS");
                     sb.AppendLine("(");
-                    sb.AppendLine(sqlX);
+                    sb.AppendLine(sqlWithTop);
                     sb.AppendLine(")");
                     sb.AppendLine("SELECT * FROM");
                     sb.AppendLine("(");
