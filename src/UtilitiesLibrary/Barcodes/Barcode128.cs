@@ -215,7 +215,7 @@ namespace UtilitiesLibrary.Barcodes
             {
                 // The tables hold ASCII only; their keys from 128 up stand for the function
                 // symbols, so any char from 128 up is looked up, and detected, as '?'.
-                byte a = (byte)(text[i] < 128 ? text[i] : '?');
+                byte ascii = (byte)(text[i] < 128 ? text[i] : '?');
 
                 // Detect Table
                 char table = ' ';
@@ -252,9 +252,9 @@ namespace UtilitiesLibrary.Barcodes
                 // also stays in A while A is current and the char exists there, so symbols don't
                 // flip back and forth. This runs even with forceText, so forced text can still end
                 // up in A.
-                if (currTable == 'A' || listByAsciiB.ContainsKey((int)a) == false)
+                if (currTable == 'A' || listByAsciiB.ContainsKey(ascii) == false)
                 {
-                    if (table == 'B' && listByAsciiA.ContainsKey((int)a) == true)
+                    if (table == 'B' && listByAsciiA.ContainsKey(ascii) == true)
                         table = 'A';
                 }
 
@@ -287,10 +287,10 @@ namespace UtilitiesLibrary.Barcodes
                         codes128.Add(codes[CODE_B]);
 
                     // A char with no table entry is written as '?' rather than failing.
-                    if (listByAsciiB.ContainsKey((int)a) == false)
-                        a = (byte)'?';
+                    if (listByAsciiB.ContainsKey(ascii) == false)
+                        ascii = (byte)'?';
 
-                    codes128.Add(listByAsciiB[a]);
+                    codes128.Add(listByAsciiB[ascii]);
 
                     currTable = 'B';
                 }
@@ -301,10 +301,10 @@ namespace UtilitiesLibrary.Barcodes
                     else if (currTable != 'A')
                         codes128.Add(codes[CODE_A]);
 
-                    if (listByAsciiA.ContainsKey((int)a) == false)
-                        a = (byte)'?';
+                    if (listByAsciiA.ContainsKey(ascii) == false)
+                        ascii = (byte)'?';
 
-                    codes128.Add(listByAsciiA[a]);
+                    codes128.Add(listByAsciiA[ascii]);
 
                     currTable = 'A';
                 }

@@ -80,7 +80,7 @@ namespace System.Security.Cryptography
         protected override byte[] HashFinal()
         {
             // An empty input yields a single zero byte, since crc starts at 0.
-            return new byte[] { (byte)(crc & 0xFF) };
+            return new byte[] { crc };
         }
 
         /// <summary>
