@@ -330,8 +330,8 @@ namespace UtilitiesLibrary.Data
                                     cmp = string.Compare(lhString, asValue, ignoreCase: ignoreCase, CultureInfo.InvariantCulture);
                                 }
 
-                                bool isSmallerThanSpecified = (condition.Attributes["isSmallerThan"] != null ||
-                                                               condition.Attributes["isGreaterThan"] != null);
+                                bool isOrderSpecified = (condition.Attributes["isSmallerThan"] != null ||
+                                                         condition.Attributes["isGreaterThan"] != null);
 
                                 if (condition.Attributes["isSmallerThan"]?.Value?.Trim().ToLower() == "true")
                                     ok |= cmp < 0;
@@ -339,7 +339,7 @@ namespace UtilitiesLibrary.Data
                                 // isEqual defaults to true only when neither isSmallerThan nor
                                 // isGreaterThan is given. So a bare asValue tests equality, while
                                 // isGreaterThan alone does not include equality.
-                                var isEqual = condition.Attributes["isEqual"]?.Value?.Trim().ToLower() ?? (isSmallerThanSpecified ? "false" : "true"); // default true
+                                var isEqual = condition.Attributes["isEqual"]?.Value?.Trim().ToLower() ?? (isOrderSpecified ? "false" : "true"); // default true
                                 if (isEqual == "true")
                                     ok |= cmp == 0;
 
